@@ -74,4 +74,6 @@ namespace GarriLia.Anonymizer.Core
             Changed?.Invoke();
         }
     }
+
+    public sealed record StoredMap(Guid Id, DateTime Created, List<string> Files, List<string> Outputs, List<string> CustomValues);
 }
