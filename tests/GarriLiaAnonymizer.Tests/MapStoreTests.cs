@@ -1,18 +1,7 @@
-using System.Runtime.CompilerServices;
 using GarriLia.Anonymizer.Core;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace GarriLia.Anonymizer.Tests;
-
-public static class TestData
-{
-    // LocalApplicationData follows XDG_DATA_HOME here: a temp folder, before MapStore.Shared is touched.
-    [ModuleInitializer]
-    public static void UseTempAppData() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
-}
 
 public class MapStoreTests
 {
