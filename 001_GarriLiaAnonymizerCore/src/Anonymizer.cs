@@ -20,6 +20,7 @@ namespace GarriLia.Anonymizer.Core
             writer.Write(header);
             var result = new RunResult();
             var originals = new List<(string Original, byte[] Bytes)>();
+            var customs = map.Entries.Where(e => e.Kind == IdentifierKind.Custom).ToArray();
             while (true)
             {
                 var record = reader.ReadBytes(16);
@@ -27,7 +28,7 @@ namespace GarriLia.Anonymizer.Core
                 if (record.Length < 16) break;
                 var frame = reader.ReadBytes((int)BinaryPrimitives.ReadUInt32LittleEndian(record.AsSpan(8)));
                 var whole = frame.Length == BinaryPrimitives.ReadUInt32LittleEndian(record.AsSpan(12));
-                var fields = new Frame(frame, map, result).Rewrite(whole);
+                var fields = new Frame(frame, map, result, customs).Rewrite(whole);
                 writer.Write(frame);
 
                 result.Packets++;
@@ -51,7 +52,7 @@ namespace GarriLia.Anonymizer.Core
             _ => Encoding.UTF8.GetBytes(text),
         };
 
-        private readonly record struct Frame(byte[] Data, ReplacementMap Map, RunResult Result)
+        private readonly record struct Frame(byte[] Data, ReplacementMap Map, RunResult Result, Replacement[] Customs)
         {
             // Each header is rewritten only when the frame holds it whole; returns the fields replaced.
             public int Rewrite(bool whole)
@@ -65,7 +66,7 @@ namespace GarriLia.Anonymizer.Core
                 var ipv4 = type == 0x0800 && ihl >= 20 && Data.Length >= 14 + ihl;
                 if (ipv4) fields += Ip(26) + Ip(30);
 
-                foreach (var entry in Map.Entries.Where(e => e.Kind == IdentifierKind.Custom))
+                foreach (var entry in Customs)
                 {
                     var original = Encoding.UTF8.GetBytes(entry.Original);
                     if (original.Length == 0) continue;
