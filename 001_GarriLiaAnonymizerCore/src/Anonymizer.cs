@@ -20,7 +20,8 @@ namespace GarriLia.Anonymizer.Core
             writer.Write(header);
             var result = new RunResult();
             var originals = new List<(string Original, byte[] Bytes)>();
-            var customs = map.Entries.Where(e => e.Kind == IdentifierKind.Custom).ToArray();
+            var customs = map.Entries.Where(e => e.Kind == IdentifierKind.Custom)
+                .Select(e => (e, Encoding.UTF8.GetBytes(e.Original), Encoding.UTF8.GetBytes(e.Value))).ToArray();
             while (true)
             {
                 var record = reader.ReadBytes(16);
@@ -52,7 +53,7 @@ namespace GarriLia.Anonymizer.Core
             _ => Encoding.UTF8.GetBytes(text),
         };
 
-        private readonly record struct Frame(byte[] Data, ReplacementMap Map, RunResult Result, Replacement[] Customs)
+        private readonly record struct Frame(byte[] Data, ReplacementMap Map, RunResult Result, (Replacement Entry, byte[] Original, byte[] Value)[] Customs)
         {
             // Each header is rewritten only when the frame holds it whole; returns the fields replaced.
             public int Rewrite(bool whole)
@@ -66,13 +67,12 @@ namespace GarriLia.Anonymizer.Core
                 var ipv4 = type == 0x0800 && ihl >= 20 && Data.Length >= 14 + ihl;
                 if (ipv4) fields += Ip(26) + Ip(30);
 
-                foreach (var entry in Customs)
+                foreach (var (entry, original, value) in Customs)
                 {
-                    var original = Encoding.UTF8.GetBytes(entry.Original);
                     if (original.Length == 0) continue;
                     for (int at = 14, i; (i = Data.AsSpan(at).IndexOf(original)) >= 0; at += i + original.Length)
                     {
-                        Encoding.UTF8.GetBytes(entry.Value).CopyTo(Data, at + i);
+                        value.CopyTo(Data, at + i);
                         fields++;
                         if (!Result.CustomValues.Contains((entry.Original, entry.Value)))
                             Result.CustomValues.Add((entry.Original, entry.Value));
