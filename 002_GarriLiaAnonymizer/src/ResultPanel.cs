@@ -27,15 +27,14 @@ internal static class ResultPanel
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        // A blocked job takes the blocked glyph, yet its colour still follows NeedsReview, so it
-        // is drawn in the success colour unless review is also needed.
+        // A blocked job takes the blocked glyph and, like a job that needs review, the caution colour.
         var badge = new FontIcon
         {
             Glyph = job.IsBlocked ? "\uEA18"
                 : result.NeedsReview ? "\uE7BA"
                 : "\uE73E", // CheckMark
             FontSize = 20,
-            Foreground = Brush(result.NeedsReview ? "SystemFillColorCautionBrush"
+            Foreground = Brush(job.IsBlocked || result.NeedsReview ? "SystemFillColorCautionBrush"
                 : "SystemFillColorSuccessBrush"),
         };
         header.Children.Add(badge);
