@@ -54,10 +54,10 @@ internal static class ResultPanel
         // blocked, so the callback always receives a written path.
         if (!job.IsBlocked && job.Output is { } output)
         {
-            var reveal_button = new Button { Content = "Show in Explorer", VerticalAlignment = VerticalAlignment.Center };
-            reveal_button.Click += (_, _) => reveal(output);
-            Grid.SetColumn(reveal_button, 2);
-            header.Children.Add(reveal_button);
+            var revealButton = new Button { Content = "Show in Explorer", VerticalAlignment = VerticalAlignment.Center };
+            revealButton.Click += (_, _) => reveal(output);
+            Grid.SetColumn(revealButton, 2);
+            header.Children.Add(revealButton);
         }
         panel.Children.Add(header);
 
@@ -170,11 +170,10 @@ internal static class ResultPanel
 
         // The panel is capped at 560 pixels and scrolls; the right padding keeps the scroll bar
         // off the content.
-        var scroll = new ScrollViewer { Content = panel, MaxHeight = 560, Padding = new Thickness(0, 0, 12, 0) };
-        return scroll;
+        return new ScrollViewer { Content = panel, MaxHeight = 560, Padding = new Thickness(0, 0, 12, 0) };
     }
 
-    private static UIElement Card(System.Collections.Generic.IEnumerable<UIElement> rows)
+    private static UIElement Card(IEnumerable<UIElement> rows)
     {
         var stack = new StackPanel { Spacing = 6 };
         foreach (var row in rows)
